@@ -206,8 +206,7 @@ namespace FiveMModule.Tests
             Log("[Chat] Mallory: hi");
             Log("[Player] Alice disconnected (Exiting)");
 
-            Until(() => seen.Contains("leaves Alice"));
-            Assert.Empty(app.Users);
+            Until(() => seen.Contains("leaves Alice") && app.Users.Count == 0); //the event comes before the player is removed
             Assert.Equal("joins Alice", seen.First());
             Assert.Contains(seen.OfType<ConsoleEntry>(), e => e.Type == "Chat" && e.Source == "Alice" && e.SourceId == "license:1" && e.Contents == "hello");
             Assert.True(Entry("Console", "[Chat] Mallory: hi")); //not a known player: not taken as chat
@@ -246,8 +245,8 @@ namespace FiveMModule.Tests
 
             process.Kill();
 
-            Until(() => app.State == ApplicationState.Stopped);
-            Assert.Contains($"[Warning] The application stopped unexpectedly. Exit code {process.ExitCode}", log.ToString());
+            process.WaitForExit();
+            Until(() => log.ToString().Contains($"[Warning] The application stopped unexpectedly. Exit code {process.ExitCode}"));
         }
 
         [Fact]
