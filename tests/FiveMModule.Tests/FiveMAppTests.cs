@@ -221,8 +221,19 @@ namespace FiveMModule.Tests
             app.Stop();
 
             Until(() => app.State == ApplicationState.Stopped);
-            Assert.Equal(new[] { ApplicationState.Stopping, ApplicationState.Stopped }, States.Distinct());
+            Assert.Equal(new[] { ApplicationState.Stopping, ApplicationState.Stopped }, States);
             Assert.True(Entry("Console", "shutdown \"Server shutting down\""));
+        }
+
+        [Fact]
+        public void RestartShutsTheServerDownAndStartsItAgain()
+        {
+            StartReady();
+
+            app.Restart();
+
+            Until(() => app.State == ApplicationState.Stopped);
+            Assert.Equal(new[] { ApplicationState.Restarting, ApplicationState.Stopped }, States); //Start is then refused at the licence check
         }
 
         [Fact]

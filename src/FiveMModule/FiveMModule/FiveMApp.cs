@@ -413,7 +413,7 @@ namespace FiveMModule
         [MessageHandler(@"^\[Console\] Goodbye!$")]
         internal bool ServerReadyShutdown(Match match) //AMP5IntegrationServer is ready to shutdown
         {
-            Kill(); //stop the "hanging" process the server leaves behind
+            ApplicationProcess?.Kill(); //stop the "hanging" process the server leaves behind - the state stays Stopping or Restarting
             return true;
         }
 
