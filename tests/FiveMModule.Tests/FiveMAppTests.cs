@@ -83,10 +83,14 @@ namespace FiveMModule.Tests
 
         public void Dispose()
         {
-            if (app?.ApplicationProcess is { HasExited: false } process)
+            if (app?.ApplicationProcess is { } process)
             {
-                app.Kill();
-                process.WaitForExit();
+                if (!process.HasExited)
+                {
+                    app.Kill();
+                }
+
+                process.WaitForExit(); //and for the exit handler, which may call Start on this folder
             }
 
             Directory.Delete(dir, true);
