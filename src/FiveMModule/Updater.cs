@@ -46,12 +46,12 @@ namespace FiveMModule
 
             var task = tasks.CreateTask("Updating FiveM Server", "Downloading Archive...");
 
-            PerformUpdate(BaseDirectory, task, gitPath);
+            PerformUpdate(BaseDirectory, task, gitPath).ContinueWith(t => task.End(TaskState.Failed, t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
             return task;
         }
 
-        private async void PerformUpdate(string BaseDirectory, RunningTask task, string gitPath)
+        private async Task PerformUpdate(string BaseDirectory, RunningTask task, string gitPath)
         {
             string updateUrl = await GetUpdateURL();
 

@@ -134,7 +134,7 @@ namespace FiveMModule.Tests
         }
 
         [Fact]
-        public void UpdateFailsWithoutGit()
+        public void UpdateFailsWithoutGitOrWhereItCannotWrite()
         {
             Load();
             string path = Environment.GetEnvironmentVariable("PATH");
@@ -152,6 +152,14 @@ namespace FiveMModule.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", path);
             }
+
+            Directory.CreateDirectory(Instance(""));
+            File.WriteAllText(Instance("server-bin"), ""); //a file where the server folder goes
+            RunningTask failed = app.Update();
+
+            Until(() => app.State == ApplicationState.Stopped);
+            Assert.Equal(TaskState.Failed, failed.State);
+            Assert.Contains("server-bin", failed.Reason);
         }
 
         [Fact]
@@ -183,6 +191,7 @@ namespace FiveMModule.Tests
                 Assert.Contains(line + "\n", config);
             }
             Assert.Contains("+set gamename rdr3 +set onesync_enabled true", app.ApplicationProcess.StartInfo.Arguments);
+            Assert.StartsWith($"--library-path \"{Instance("server-bin/alpine/usr/lib/v8")}:{Instance("server-bin/alpine/lib/")}:", app.ApplicationProcess.StartInfo.Arguments);
             Assert.Equal(ApplicationState.Running, app.State);
             Until(() => Entry("Console", "Couldn't find resource missing."));
         }
@@ -227,6 +236,8 @@ namespace FiveMModule.Tests
             Until(() => app.State == ApplicationState.Stopped);
             Assert.Equal(new[] { ApplicationState.Stopping, ApplicationState.Stopped }, States);
             Assert.True(Entry("Console", "shutdown \"Server shutting down\""));
+            app.Stop(); //no server: the state stays Stopped, so Start is not refused
+            Assert.Equal(ApplicationState.Stopped, app.State);
         }
 
         [Fact]
@@ -238,6 +249,8 @@ namespace FiveMModule.Tests
 
             Until(() => app.State == ApplicationState.Stopped);
             Assert.Equal(new[] { ApplicationState.Restarting, ApplicationState.Stopped }, States); //Start is then refused at the licence check
+            app.Restart();
+            Assert.Equal(ApplicationState.Stopped, app.State);
         }
 
         [Fact]
@@ -250,6 +263,9 @@ namespace FiveMModule.Tests
             Until(() => app.State == ApplicationState.Stopped);
             Assert.Equal(new[] { ApplicationState.Stopping, ApplicationState.Stopped }, States);
             Assert.DoesNotContain("unexpectedly", log.ToString());
+            app.WriteLine("status"); //no console client once the server has stopped
+            app.Kill();
+            Assert.Equal(ApplicationState.Stopped, app.State);
         }
 
         [Fact]

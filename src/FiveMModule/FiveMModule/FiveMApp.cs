@@ -95,12 +95,22 @@ namespace FiveMModule
 
         public void Kill()
         {
+            if (State == ApplicationState.Stopped)
+            {
+                return; //no server to end
+            }
+
             State = ApplicationState.Stopping;
             ApplicationProcess?.Kill();
         }
 
         public void Restart()
         {
+            if (State == ApplicationState.Stopped)
+            {
+                return; //no server to end
+            }
+
             State = ApplicationState.Restarting;
             WriteLine("shutdown \"Server restarting...\"");
         }
@@ -144,6 +154,7 @@ namespace FiveMModule
 
             if(!configAttempt.Status)
             {
+                State = ApplicationState.Stopped;
                 return configAttempt;
             }
 
@@ -167,7 +178,8 @@ namespace FiveMModule
 
             if(platform.OS == SupportedOS.Linux)
             {
-                args.Insert(0, $"--library-path \"{FullBaseDir}alpine/usr/lib/v8:{FullBaseDir}server-bin/alpine/lib/:{FullBaseDir}server-bin/alpine/usr/lib/\" -- \"{LinuxBasePath}/FXServer\"");
+                string alpineDir = Path.Combine(FullBaseDir, "server-bin", "alpine");
+                args.Insert(0, $"--library-path \"{alpineDir}/usr/lib/v8:{alpineDir}/lib/:{alpineDir}/usr/lib/\" -- \"{LinuxBasePath}/FXServer\"");
             }
 
             if (settings.ServerSettings.EnableOneSync)
@@ -488,6 +500,11 @@ namespace FiveMModule
         [ScheduleableTask("Stop the Server")]
         public void Stop()
         {
+            if (State == ApplicationState.Stopped)
+            {
+                return; //no server to end
+            }
+
             State = ApplicationState.Stopping;
             WriteLine("shutdown \"Server shutting down\"");
         }
@@ -509,7 +526,7 @@ namespace FiveMModule
         private QuakeRconClient rconClient;
         public void WriteLine(string message)
         {
-            rconClient.SendMessage(message).UnwrapTask();
+            rconClient?.SendMessage(message).UnwrapTask(); //no console client before the server is ready or after it stopped
         }
     }
 }
