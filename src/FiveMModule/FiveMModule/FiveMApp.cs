@@ -28,7 +28,7 @@ namespace FiveMModule
 
         private readonly Updater updater;
 
-        private int FailedStartAtttempts = 0;
+        private int FailedStartAttempts = 0;
 
         public FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform, IRunningTasksManager taskManager, IPluginMessagePusher messages) : base(null)
         {
@@ -231,10 +231,10 @@ namespace FiveMModule
             {
                 if(WasUp) //only track failed startup attempts
                 {
-                    FailedStartAtttempts++;
+                    FailedStartAttempts++;
                 }
 
-                if(FailedStartAtttempts > 4)// 5x failed startup -> no auto restart
+                if(FailedStartAttempts > 4)// 5x failed startup -> no auto restart
                 {
                     log.Error("Too many failed startup attempts. Not restarting.");
                     return;
@@ -417,7 +417,7 @@ namespace FiveMModule
 
             State = ApplicationState.Ready; //ready for players
 
-            FailedStartAtttempts = 0; //assume the server has started successfully - crash counter back to 0
+            FailedStartAttempts = 0; //assume the server has started successfully - crash counter back to 0
 
             return true;
         }
