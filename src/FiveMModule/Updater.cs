@@ -155,11 +155,10 @@ namespace FiveMModule
             int gitResult;
 
             // Check if server-data already exists and is a git repository
-            var fullDataDir = Path.Combine(BaseDirectory, ServerDataDir);
-            if(Directory.Exists( Path.Combine(fullDataDir, ".git")))
+            if(Directory.Exists( Path.Combine(dataDir, ".git")))
             {
                 // Update
-                gitResult = await Utilities.RunUtilityAsync(gitPath, "pull", fullDataDir);
+                gitResult = await Utilities.RunUtilityAsync(gitPath, "pull", dataDir);
             }
             else
             {
@@ -175,9 +174,9 @@ namespace FiveMModule
                 try
                 {
                     log.Warning("git index damaged, deleting...");
-                    var index = new FileInfo(Path.Combine(fullDataDir, ".git", "index"));
+                    var index = new FileInfo(Path.Combine(dataDir, ".git", "index"));
                     index.Delete();
-                    await Utilities.RunUtilityAsync(gitPath, "reset", fullDataDir);
+                    await Utilities.RunUtilityAsync(gitPath, "reset", dataDir);
                     task.End(TaskState.Failed, "The staging index for the data repository was damaged (code 128) - AMP has repaired the issue. Please update again.");
                     return;
                 }
@@ -249,7 +248,6 @@ namespace FiveMModule
                 return null;
 
             string url = match.Groups["url"].Value;
-            string name = match.Groups["name"].Value;
 
             return "https://runtime.fivem.net/artifacts/fivem/build_proot_linux/master/" + url;
         }
